@@ -1,0 +1,21 @@
+using System.Windows.Controls;
+using System.Windows;
+
+using MahApps.Metro;
+using MahApps.Metro.Controls;
+
+namespace BreakingPoint
+{
+    public partial class SteamNotRunning : MetroWindow
+    {
+        /// <summary>
+        /// Message-only window. Its text is fixed in XAML and it has no actions.
+        /// </summary>
+        public SteamNotRunning()
+        {
+            InitializeComponent();
+        }
+
+
+    }
+}
