@@ -11,7 +11,6 @@ using System.Xml;
 using System.Threading;
 using System.ComponentModel;
 
-using MahApps.Metro;
 
 namespace BreakingPoint
 {

@@ -17,7 +17,6 @@ using IrcDotNet;
 using System.Collections.Generic;
 using Microsoft.Win32;
 using Newtonsoft.Json.Bson;
-using SSQLib;
 using XmlSettings;
 using Steamworks;
 using MessageBox = System.Windows.Forms.MessageBox;
@@ -809,7 +808,7 @@ namespace BreakingPoint
                 {
 
                     fileSizeMB = Convert.ToInt64(fileDownloader.FileSize / 1024);
-                    downloadedMB = Convert.ToInt64(fileDownloader.DownloadedByteCount);
+                    downloadedMB = Convert.ToInt64(fileDownloader.DownloadedByteCount / 1024);
                     progress = ((double)downloadedMB / (double)fileSizeMB) * 100;
                     currentStatus.Progress = Convert.ToDecimal(progress);
 

@@ -2,7 +2,6 @@ using System;
 using System.Windows.Controls;
 using System.Windows;
 
-using MahApps.Metro;
 using MahApps.Metro.Controls;
 
 namespace BreakingPoint

@@ -3,7 +3,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows;
 
-using MahApps.Metro;
 using MahApps.Metro.Controls;
 
 namespace BreakingPoint

@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows;
 
-using MahApps.Metro;
 using MahApps.Metro.Controls;
 
 namespace BreakingPoint

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Diagnostics;
-using MahApps.Metro.Controls.Dialogs;
-using SSQLib;
 using System.Windows.Threading;
 
 namespace BreakingPoint

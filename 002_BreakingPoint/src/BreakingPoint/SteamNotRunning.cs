@@ -1,7 +1,6 @@
 using System.Windows.Controls;
 using System.Windows;
 
-using MahApps.Metro;
 using MahApps.Metro.Controls;
 
 namespace BreakingPoint

@@ -164,7 +164,7 @@ namespace BreakingPoint
             {
                 try
                 {
-                    Steamworks.SteamUGC.GetItemUpdateInfo(contentID, ref installed, ref update, ref punBytesProcessed, ref punBytesTotal);
+                    Steamworks.SteamUGC.GetItemUpdateInfo(contentID, out installed, out update, out punBytesProcessed, out punBytesTotal);
 
                     if (punBytesTotal > 0 && punBytesProcessed == punBytesTotal)
                     {

@@ -15,6 +15,26 @@ using System.Net.Cache;
 namespace BreakingPoint
 {
     /// <summary>
+    /// One list row: the file's name, both hashes and whether they match, side by side.
+    /// </summary>
+    public class HashRow : StackPanel
+    {
+        public new TextBlock Name = new TextBlock() { Width = 160 };
+        public TextBlock ClientHash = new TextBlock() { Width = 240 };
+        public TextBlock ServerHash = new TextBlock() { Width = 240 };
+        public TextBlock Valid = new TextBlock() { Width = 40 };
+
+        public HashRow()
+        {
+            Orientation = Orientation.Horizontal;
+            Children.Add(Name);
+            Children.Add(ClientHash);
+            Children.Add(ServerHash);
+            Children.Add(Valid);
+        }
+    }
+
+    /// <summary>
     /// Interaction logic for VerifyResults.xaml
     /// </summary>
     public partial class VerifyResults : MetroWindow

@@ -1,0 +1,74 @@
+// Stand-in for the Awesomium browser engine (not served here): the resource interceptor's types, WebCore
+// where it is registered, and a WebControl that asks the interceptor before it shows a page in WPF's
+// own WebBrowser.
+using System;
+using System.Windows.Controls;
+using Awesomium.Core;
+
+namespace Awesomium.Core
+{
+    public interface IResourceInterceptor
+    {
+        ResourceResponse OnRequest(ResourceRequest request);
+
+        /// <summary>
+        /// True blocks the navigation.
+        /// </summary>
+        bool OnFilterNavigation(NavigationRequest request);
+    }
+
+    public class NavigationRequest
+    {
+        public NavigationRequest(Uri url)
+        {
+            Url = url;
+        }
+
+        public Uri Url { get; private set; }
+    }
+
+    public class ResourceRequest
+    {
+        public Uri Url { get; internal set; }
+    }
+
+    public class ResourceResponse
+    {
+        public static ResourceResponse Create(string filePath)
+        {
+            return new ResourceResponse();
+        }
+    }
+
+    public static class WebCore
+    {
+        public static IResourceInterceptor ResourceInterceptor { get; set; }
+    }
+}
+
+namespace Awesomium.Windows.Controls
+{
+    public class WebControl : ContentControl
+    {
+        private WebBrowser browser = new WebBrowser();
+        private Uri source;
+
+        public WebControl()
+        {
+            Content = browser;
+        }
+
+        public Uri Source
+        {
+            get { return source; }
+            set
+            {
+                IResourceInterceptor interceptor = WebCore.ResourceInterceptor;
+                if (interceptor != null && interceptor.OnFilterNavigation(new NavigationRequest(value)))
+                    return;
+                source = value;
+                browser.Source = value;
+            }
+        }
+    }
+}
