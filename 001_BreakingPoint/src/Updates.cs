@@ -11,7 +11,6 @@ using System.Xml;
 using System.Threading;
 using System.ComponentModel;
 
-
 namespace BreakingPoint
 {
     public class UpdateStatus
