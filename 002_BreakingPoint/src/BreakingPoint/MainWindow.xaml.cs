@@ -82,7 +82,6 @@ namespace BreakingPoint
 
         private void ShowVersions()
         {
-            steamLink.RefreshAPILight();
             Label_LocalVersion.Content = "Local Version: " + steamLink.LocalBreakingPointVersion;
             Label_RemoteVersion.Content = "Remote Version: " + steamLink.RemoteBreakingPointVersion;
             Label_WorkshopStatus.Content = steamLink.GetUpdateStatus().needsUpdate ? "Workshop: Update Pending" : "Workshop: Up To Date";
@@ -134,6 +133,7 @@ namespace BreakingPoint
         {
             if (e.Error != null)
                 UpdateStatus.Content = e.Error.Message;
+            steamLink.RefreshAPILight();
             ShowVersions();
             if (armaUpdateRunning && e.Error == null)
             {
@@ -160,6 +160,7 @@ namespace BreakingPoint
             if (Directory.Exists(steamLink.WorkshopFolder) && !steamLink.HasSteamLink)
             {
                 steamLink.CreateSteamLink();
+                steamLink.RefreshAPILight();
                 ShowVersions();
                 return;
             }
