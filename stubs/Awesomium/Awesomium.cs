@@ -1,8 +1,9 @@
 // Stand-in for the Awesomium browser engine (not served here): the resource interceptor's types, WebCore
-// where it is registered, and a WebControl that asks the interceptor before it shows a page in WPF's
-// own WebBrowser.
+// where it is registered, and a WebControl that shows pages in WPF's own WebBrowser and asks the
+// interceptor before each of its navigations.
 using System;
 using System.Windows.Controls;
+using System.Windows.Navigation;
 using Awesomium.Core;
 
 namespace Awesomium.Core
@@ -56,6 +57,7 @@ namespace Awesomium.Windows.Controls
         public WebControl()
         {
             Content = browser;
+            browser.Navigating += Browser_Navigating;
         }
 
         public Uri Source
@@ -63,12 +65,17 @@ namespace Awesomium.Windows.Controls
             get { return source; }
             set
             {
-                IResourceInterceptor interceptor = WebCore.ResourceInterceptor;
-                if (interceptor != null && interceptor.OnFilterNavigation(new NavigationRequest(value)))
-                    return;
                 source = value;
                 browser.Source = value;
             }
+        }
+
+        // Each navigation, the first one and every clicked link, is asked of the interceptor
+        private void Browser_Navigating(object sender, NavigatingCancelEventArgs e)
+        {
+            IResourceInterceptor interceptor = WebCore.ResourceInterceptor;
+            if (interceptor != null && e.Uri != null && interceptor.OnFilterNavigation(new NavigationRequest(e.Uri)))
+                e.Cancel = true;
         }
     }
 }

@@ -107,6 +107,29 @@ namespace BreakingPoint.Tests
         }
 
         [Fact]
+        public void Update_IntoGameFolderWithoutModFolder_FetchesEveryFile()
+        {
+            Directory.Delete(Path.Combine(folder, "@BreakingPoint"), true);
+            byte[] plain = TestFiles.RandomBytes(2000, 15);
+            byte[] packed = TestFiles.RandomBytes(3000, 16);
+            string packFolder = TestFiles.NewFolder();
+            File.WriteAllBytes(Path.Combine(packFolder, "packed.pbo"), packed);
+            TestFiles.SevenZip(packFolder, "packed.pbo.7z", "packed.pbo");
+            byte[] archive = File.ReadAllBytes(Path.Combine(packFolder, "packed.pbo.7z"));
+
+            ServeHashList(FileEntry("Addons/same.pbo", plain) + "/>"
+                + FileEntry("Addons/packed.pbo", packed) + " name-7z=\"Addons/packed.pbo.7z\" md5-7z=\"" + TestFiles.MD5(archive) + "\" content-7z=\"" + archive.Length + "\"/>");
+            server.Files["updates.example/download/Addons/same.pbo"] = plain;
+            server.Files["updates.example/download/Addons/packed.pbo.7z"] = archive;
+
+            RunWorkerCompletedEventArgs result = Run(new HTTP(), Options());
+
+            Assert.Null(result.Error);
+            Assert.Equal(plain, File.ReadAllBytes(Path.Combine(addons, "same.pbo")));
+            Assert.Equal(packed, File.ReadAllBytes(Path.Combine(addons, "packed.pbo")));
+        }
+
+        [Fact]
         public void DeltaUpdate_PatchesOldFileWithServedDelta()
         {
             byte[] old = TestFiles.RandomBytes(3100000, 20);

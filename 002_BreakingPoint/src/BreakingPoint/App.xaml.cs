@@ -58,7 +58,7 @@ namespace BreakingPoint
         /// <summary>
         /// For unhandled UI-thread exceptions it opens the SteamNotRunning window or an exception
         /// report. It marks the exception handled so the process keeps running, then closes every
-        /// window not titled "Breaking Point: Exception".
+        /// other window, keeping those titled "Breaking Point: Exception" and the SteamNotRunning one.
         /// </summary>
         void App_DispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
         {
@@ -76,7 +76,7 @@ namespace BreakingPoint
             foreach (Window wnd in Application.Current.Windows) { Closeable.Add(wnd); }
             foreach (Window wnd in Closeable)
             {
-                if (wnd.Title != "Breaking Point: Exception") { wnd.Close(); }
+                if (wnd.Title != "Breaking Point: Exception" && !(wnd is SteamNotRunning)) { wnd.Close(); }
             }
         }
     }

@@ -120,6 +120,7 @@ namespace BreakingPoint
                 else
                 {
                     bool acceptsRanges = ReadFileInfo();
+                    Directory.CreateDirectory(Path.GetDirectoryName(savedFileName));
                     using (FileStream part = File.Create(PartFileName))
                     {
                         part.SetLength(FileSize);
