@@ -52,7 +52,6 @@ namespace Awesomium.Windows.Controls
     public class WebControl : ContentControl
     {
         private WebBrowser browser = new WebBrowser();
-        private Uri source;
 
         public WebControl()
         {
@@ -62,12 +61,8 @@ namespace Awesomium.Windows.Controls
 
         public Uri Source
         {
-            get { return source; }
-            set
-            {
-                source = value;
-                browser.Source = value;
-            }
+            get { return browser.Source; }
+            set { browser.Source = value; }
         }
 
         // Each navigation, the first one and every clicked link, is asked of the interceptor

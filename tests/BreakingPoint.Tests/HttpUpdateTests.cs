@@ -66,6 +66,20 @@ namespace BreakingPoint.Tests
             return "<File name=\"" + name + "\" content=\"" + content.Length + "\" md5=\"" + TestFiles.MD5(content) + "\"";
         }
 
+        /// <summary>
+        /// Serves content 7z-packed as name + ".7z" and returns its hash.xml entry.
+        /// </summary>
+        private string ServePacked(string name, byte[] content)
+        {
+            string packFolder = TestFiles.NewFolder();
+            string fileName = Path.GetFileName(name);
+            File.WriteAllBytes(Path.Combine(packFolder, fileName), content);
+            TestFiles.SevenZip(packFolder, fileName + ".7z", fileName);
+            byte[] archive = File.ReadAllBytes(Path.Combine(packFolder, fileName + ".7z"));
+            server.Files["updates.example/download/" + name + ".7z"] = archive;
+            return FileEntry(name, content) + " name-7z=\"" + name + ".7z\" md5-7z=\"" + TestFiles.MD5(archive) + "\" content-7z=\"" + archive.Length + "\"/>";
+        }
+
         [Fact]
         public void Update_FetchesChangedFile_ExtractsCompressedOne_WritesVersion()
         {
@@ -75,15 +89,9 @@ namespace BreakingPoint.Tests
             File.WriteAllBytes(Path.Combine(addons, "same.pbo"), same);
             File.WriteAllBytes(Path.Combine(addons, "changed.pbo"), TestFiles.RandomBytes(5000, 13));
 
-            string packFolder = TestFiles.NewFolder();
-            File.WriteAllBytes(Path.Combine(packFolder, "packed.pbo"), packed);
-            TestFiles.SevenZip(packFolder, "packed.pbo.7z", "packed.pbo");
-            byte[] archive = File.ReadAllBytes(Path.Combine(packFolder, "packed.pbo.7z"));
-
             ServeHashList(FileEntry("Addons/same.pbo", same) + "/>" + FileEntry("Addons/changed.pbo", changed) + "/>"
-                + FileEntry("Addons/packed.pbo", packed) + " name-7z=\"Addons/packed.pbo.7z\" md5-7z=\"" + TestFiles.MD5(archive) + "\" content-7z=\"" + archive.Length + "\"/>");
+                + ServePacked("Addons/packed.pbo", packed));
             server.Files["updates.example/download/Addons/changed.pbo"] = changed;
-            server.Files["updates.example/download/Addons/packed.pbo.7z"] = archive;
             server.ChunkDelay = 30;
 
             HTTP http = new HTTP();
@@ -112,15 +120,9 @@ namespace BreakingPoint.Tests
             Directory.Delete(Path.Combine(folder, "@BreakingPoint"), true);
             byte[] plain = TestFiles.RandomBytes(2000, 15);
             byte[] packed = TestFiles.RandomBytes(3000, 16);
-            string packFolder = TestFiles.NewFolder();
-            File.WriteAllBytes(Path.Combine(packFolder, "packed.pbo"), packed);
-            TestFiles.SevenZip(packFolder, "packed.pbo.7z", "packed.pbo");
-            byte[] archive = File.ReadAllBytes(Path.Combine(packFolder, "packed.pbo.7z"));
 
-            ServeHashList(FileEntry("Addons/same.pbo", plain) + "/>"
-                + FileEntry("Addons/packed.pbo", packed) + " name-7z=\"Addons/packed.pbo.7z\" md5-7z=\"" + TestFiles.MD5(archive) + "\" content-7z=\"" + archive.Length + "\"/>");
+            ServeHashList(FileEntry("Addons/same.pbo", plain) + "/>" + ServePacked("Addons/packed.pbo", packed));
             server.Files["updates.example/download/Addons/same.pbo"] = plain;
-            server.Files["updates.example/download/Addons/packed.pbo.7z"] = archive;
 
             RunWorkerCompletedEventArgs result = Run(new HTTP(), Options());
 
