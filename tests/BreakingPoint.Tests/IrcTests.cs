@@ -61,8 +61,8 @@ namespace BreakingPoint.Tests
                     Assert.Equal("MODE #BreakingPoint", reader.ReadLine());
                     writer.WriteLine(":irc.example 332 Ann #BreakingPoint :Wipe on Friday");
                     writer.WriteLine(":irc.example 353 Ann = #BreakingPoint :@Ann +Bob");
-                    writer.WriteLine(":irc.example 366 Ann #BreakingPoint :End of NAMES");
                     writer.WriteLine(":Bob!bob@host PRIVMSG #BreakingPoint :hi all");
+                    writer.WriteLine(":irc.example 366 Ann #BreakingPoint :End of NAMES");
 
                     Assert.True(topic.WaitOne(10000));
                     Assert.Equal("Wipe on Friday", chat.GetCurrentChannelTopic());
