@@ -9,6 +9,7 @@ using System.IO;
 using System.Xml;
 
 using System.Threading;
+using System.Threading.Tasks;
 using System.ComponentModel;
 
 namespace BreakingPoint
@@ -151,13 +152,15 @@ namespace BreakingPoint
                 }
                 
                
-                DownloadWebClient.DownloadFileAsync(URL, fileName);
+                Task download = DownloadWebClient.DownloadFileTaskAsync(URL, fileName);
                 
                 while (DownloadWebClient.IsBusy)
                 {
                     Thread.Sleep(250);
                     UpdateThread.ReportProgress(downloadProgress, new UpdateStatus { name = fileName });
                 }
+                // A failed download throws here, so the catch below puts the old file back
+                download.GetAwaiter().GetResult();
 
                 DeleteFileIfExists(filedatName);
                
@@ -184,7 +187,7 @@ namespace BreakingPoint
 
             foreach ( string file in DownloadList)
             {
-                DownloadFile(new Uri("http://updates.example/download/" + file), file);
+                DownloadFile(new Uri("https://updates.example/download/" + file), file);
             }
         }
 
@@ -223,7 +226,7 @@ namespace BreakingPoint
             System.Net.Cache.HttpRequestCachePolicy noCachePolicy = new System.Net.Cache.HttpRequestCachePolicy(System.Net.Cache.HttpRequestCacheLevel.NoCacheNoStore);
             resolver.CachePolicy = noCachePolicy;
             XmlReaderSettings settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = resolver };
-            using (XmlReader reader = XmlReader.Create("http://updates.example/download/updater.xml?cache=" + new Random().Next(0, 99999999), settings))
+            using (XmlReader reader = XmlReader.Create("https://updates.example/download/updater.xml?cache=" + new Random().Next(0, 99999999), settings))
             {
                 doc.Load(reader);
             }

@@ -20,7 +20,7 @@ namespace BreakingPoint
     /// </summary>
     public partial class MainWindow : MetroWindow
     {
-        private const string UpdateURL = "http://updates.example/";
+        private const string UpdateURL = "https://updates.example/";
 
         public Account account;
         public Legions legions;
