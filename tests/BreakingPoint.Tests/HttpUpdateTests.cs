@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using SharpRSync;
 using Xunit;
@@ -158,6 +159,36 @@ namespace BreakingPoint.Tests
             Assert.Equal(new[] { "big.pbo", "version.dat" }, Directory.GetFiles(addons).Select(Path.GetFileName).OrderBy(name => name));
         }
 
+        [Fact]
+        public void DeltaUpdate_FallsBackToFullDownloadWhenTheDeltaFails()
+        {
+            byte[] old = TestFiles.RandomBytes(3100000, 20);
+            byte[] changed = TestFiles.RandomBytes(3100000, 22);
+            string bigFile = Path.Combine(addons, "big.pbo");
+            File.WriteAllBytes(bigFile, old);
+            string signature = Path.Combine(TestFiles.NewFolder(), "big.sig");
+            Interface.GenerateSignature(bigFile, signature);
+            string delta = "updates.example/delta/user/" + TestFiles.MD5(File.ReadAllBytes(signature)) + ".delta.7z";
+
+            ServeHashList(FileEntry("Addons/big.pbo", changed) + "/>");
+            server.Files["updates.example/download/Addons/big.pbo"] = changed;
+            // Not a 7z archive, so it can't be applied
+            server.Files[delta] = TestFiles.RandomBytes(1000, 23);
+
+            // A delta that fails to apply, then one whose download breaks off
+            foreach (string brokenGet in new[] { null, delta })
+            {
+                File.WriteAllBytes(bigFile, old);
+                server.BrokenGet = brokenGet;
+
+                RunWorkerCompletedEventArgs result = Run(new HTTP(), Options());
+
+                Assert.Null(result.Error);
+                Assert.Equal(changed, File.ReadAllBytes(bigFile));
+                Assert.Equal(new[] { "big.pbo", "version.dat" }, Directory.GetFiles(addons).Select(Path.GetFileName).OrderBy(name => name));
+            }
+        }
+
         private static readonly string[] ArmaFiles = { "arma3.exe", "arma3server.exe", "physx3_x86.dll", "physx3common_x86.dll", "physx3cooking_x86.dll", "physx3gpu_x86.dll" };
 
         [Fact]
@@ -177,15 +208,26 @@ namespace BreakingPoint.Tests
         }
 
         [Fact]
-        public void FailedDownload_EndsTheRunAndLeavesNoPartFile()
+        public void FailedDownload_EndsTheRunWithItsError_LeavesNoPartFileNorVersion()
         {
             HTTP.Options options = Options();
             options.Arma3PerfUpdate = true;
 
             RunWorkerCompletedEventArgs result = Run(new HTTP(), options);
 
-            Assert.Null(result.Error);
+            Assert.IsType<WebException>(result.Error);
             Assert.Empty(Directory.GetFiles(folder));
+
+            // A mod file whose download breaks off after its length is checked
+            byte[] changed = TestFiles.RandomBytes(2000, 40);
+            ServeHashList(FileEntry("Addons/changed.pbo", changed) + "/>");
+            server.Files["updates.example/download/Addons/changed.pbo"] = changed;
+            server.BrokenGet = "updates.example/download/Addons/changed.pbo";
+
+            result = Run(new HTTP(), Options());
+
+            Assert.IsType<WebException>(result.Error);
+            Assert.Empty(Directory.GetFiles(addons));
         }
     }
 }

@@ -112,5 +112,18 @@ namespace BreakingPoint.Tests
             RunWorkshop();
             Assert.Equal("other", File.ReadAllText(Path.Combine(ModFolder, "mod.cpp")));
         }
+
+        [Fact]
+        public void Workshop_KeepsModFolderWhileTheItemIsNotInstalled()
+        {
+            Directory.CreateDirectory(ModFolder);
+            File.WriteAllText(Path.Combine(ModFolder, "mod.cpp"), "http");
+            Environment.SetEnvironmentVariable("STEAM_WORKSHOP_FOLDER", Path.Combine(workshopItem, "missing"));
+
+            RunWorkshop();
+
+            Assert.False(IsLink(ModFolder));
+            Assert.Equal("http", File.ReadAllText(Path.Combine(ModFolder, "mod.cpp")));
+        }
     }
 }

@@ -103,6 +103,7 @@ namespace BreakingPoint
             {
                 // Packsize.Test checks that the struct packing Steamworks.NET was built with
                 // matches the native library; otherwise callback data would be misread.
+                SteamAPI.Shutdown();
                 throw new BPSteamLink.Exceptions.PackSizeFailure();
             }
 
@@ -111,6 +112,7 @@ namespace BreakingPoint
             {
                 // GetAppID is the app the API initialised against, so this checks that the game is
                 // installed, not the mod.
+                SteamAPI.Shutdown();
                 throw new BPSteamLink.Exceptions.ArmaNotInstalled();
             }
 
@@ -119,7 +121,15 @@ namespace BreakingPoint
             OnRemoteStorageUnsubscribePublishedFileResultCallResult = CallResult<RemoteStorageUnsubscribePublishedFileResult_t>.Create(OnRemoteStorageUnsubscribePublishedFileResult);
             
             /* Let's load / refresh stuff */
-            RefreshAPI();
+            try
+            {
+                RefreshAPI();
+            }
+            catch (Exception)
+            {
+                SteamAPI.Shutdown();
+                throw;
+            }
         }
 
         public void Dispose()

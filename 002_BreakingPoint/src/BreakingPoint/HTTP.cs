@@ -40,6 +40,7 @@ namespace BreakingPoint
         }
 
         private FileDownloader fileDownloader;
+        private bool gotEntireFile;
         private WebClient DownloadWebClient = new WebClient();
         private Status currentStatus = new Status();
         private readonly BackgroundWorker worker = new BackgroundWorker();
@@ -498,8 +499,15 @@ namespace BreakingPoint
                     File.Delete(saveSigTo);
                 UpdateStatus(Task.DELTA_DOWNLOAD);
                 this.currentStatus.Task = Task.DELTA_DOWNLOAD;
-                Download(new Uri(deltaPatchURL), saveDeltagzpTo, true, null, true);
-                File.Move(saveDeltaToHashed, saveDeltaTo);
+                try
+                {
+                    Download(new Uri(deltaPatchURL), saveDeltagzpTo, true, null, true);
+                    File.Move(saveDeltaToHashed, saveDeltaTo);
+                }
+                catch (Exception)
+                {
+                    return DeltaPatchResult.DELTA_EXCEPTION;
+                }
                 UpdateStatus(Task.DELTA_APPLY);
                 if (!ApplyDeltaPatch(localFile))
                     return DeltaPatchResult.DELTA_FAILURE;
@@ -638,6 +646,7 @@ namespace BreakingPoint
         
         private void fileDownloader_DownloadComplete(object sender, CompletedDownloadEventArgs e)
         {
+            gotEntireFile = e.GotEntireFile;
             if (e.GotEntireFile && !e.SavedFileName.Contains("delta"))
             {
                 if (e.SavedFileName.Contains(".7z"))
@@ -646,7 +655,7 @@ namespace BreakingPoint
                     SharpRSync.Utility.Decompress7zip(new FileInfo(e.SavedFileName));
                     File.Delete(e.SavedFileName);
                     // Delete Delta Signature File
-                    string fileSplit = e.SavedFileName.Split('.')[0];
+                    string fileSplit = Path.ChangeExtension(Path.ChangeExtension(e.SavedFileName, null), null);
                     string signatureFile = fileSplit + ".sig";
                     if (File.Exists(signatureFile))
                         File.Delete(signatureFile);
@@ -709,6 +718,8 @@ namespace BreakingPoint
                 this.currentStatus.Task = delta ? Task.DELTA_DOWNLOAD : Task.DOWNLOADING;
                 worker.ReportProgress(Convert.ToInt32(currentStatus.Progress), currentStatus);
             }
+            if (!gotEntireFile)
+                throw new WebException("Failed To Download " + downloadUri);
         }
 
         private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -767,9 +778,19 @@ namespace BreakingPoint
 
             File.Move(path, oldPath);
 
-            SharpRSync.Utility.Decompress7zip(new FileInfo(deltaPath7z));
+            bool patched = true;
+            try
+            {
+                SharpRSync.Utility.Decompress7zip(new FileInfo(deltaPath7z));
 
-            SharpRSync.Interface.PatchFile(oldPath, deltaPath, path);
+                SharpRSync.Interface.PatchFile(oldPath, deltaPath, path);
+            }
+            catch (Exception)
+            {
+                // The original goes back in place for the full download
+                File.Copy(oldPath, path, true);
+                patched = false;
+            }
 
             if (File.Exists(oldPath))
                 File.Delete(oldPath);
@@ -780,7 +801,7 @@ namespace BreakingPoint
             if (File.Exists(deltaPath7z))
                 File.Delete(deltaPath7z);
 
-            return true;
+            return patched;
         }
 
         // Check to see if the content lenght of a file exists, if not it doesnt

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Controls;
 using IrcDotNet;
 
@@ -111,8 +112,8 @@ namespace BreakingPoint
 
         private StandardIrcClient chatClient;
         /// <summary>
-        /// Only logs the connection; channel joining waits for the MOTD, which arrives after
-        /// registration.
+        /// Logs the connection and raises onChatConnected; channel joining waits for the MOTD, which
+        /// arrives after registration.
         /// </summary>
         private void chatClient_Connected(object sender, EventArgs e)
         {
@@ -120,6 +121,11 @@ namespace BreakingPoint
             {
                 // Send Connected Message
                 onChatMessage(new ChatEventArgs() { User = "__SERVER__", Message = "Connected to server " + options.Server + ":6667" });
+            }
+
+            if (onChatConnected != null)
+            {
+                onChatConnected(new ConnectedEventArgs() { });
             }
         }
 
@@ -365,10 +371,9 @@ namespace BreakingPoint
             {
                 onChatMessage(new ChatEventArgs() { User = "__SERVER__", Message = options.User.Nickname + " has left channel " + e.Channel });
             }
-            // TopicChanged is not removed here, so topic changes from a left channel can still
-            // reach the interface.
             e.Channel.MessageReceived -= this.Channel_MessageReceived;
             e.Channel.UsersListReceived -= this.Channel_UsersListReceived;
+            e.Channel.TopicChanged -= this.Channel_TopicChanged;
         }
 
         /// <summary>
@@ -376,17 +381,17 @@ namespace BreakingPoint
         /// </summary>
         private void Channel_UserLeft(object sender, IrcChannelUserEventArgs e)
         {
-            if (onChatUserJoin != null)
+            if (onChatUserLeft != null)
             {
-                onChatUserJoin(new UserJoinedEventArgs() { });
+                onChatUserLeft(new UserLeftEventArgs() { });
             }
         }
 
         private void Channel_UserJoined(object sender, IrcChannelUserEventArgs e)
         {
-            if (onChatUserLeft != null)
+            if (onChatUserJoin != null)
             {
-                onChatUserLeft(new UserLeftEventArgs() { });
+                onChatUserJoin(new UserJoinedEventArgs() { });
             }
         }
 
@@ -394,7 +399,7 @@ namespace BreakingPoint
         {
             if (onChatUserListRecieved != null)
             {
-                onChatUserListRecieved(new UserListEventArgs() { });
+                onChatUserListRecieved(new UserListEventArgs() { Users = ((IrcChannel)sender).Users.Select(user => user.User.NickName).ToList() });
             }
         }
 

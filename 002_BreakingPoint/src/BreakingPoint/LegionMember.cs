@@ -70,7 +70,8 @@ namespace BreakingPoint
         }
 
         /// <summary>
-        /// Kick is enabled only for the owner; Info is enabled for anyone with a selection.
+        /// Kick is enabled only for the owner; Info is enabled for anyone with a selection. Both are
+        /// disabled while nothing is selected.
         /// </summary>
         private void Legion_Members_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
@@ -82,6 +83,11 @@ namespace BreakingPoint
                 }
 
                 Button_Info.IsEnabled = true;
+            }
+            else
+            {
+                Button_Kick.IsEnabled = false;
+                Button_Info.IsEnabled = false;
             }
         }
 
@@ -163,9 +169,9 @@ namespace BreakingPoint
             if (result == true)
             {
                 MessageBox.Show("Member Kicked.");
-                // Only the on-screen list changes. The cached member list and the count title keep
-                // the old entry.
                 Legion_Members.Items.Remove(Legion_Members.SelectedItem);
+                mainWnd.legions.legion.members.RemoveAll(member => member.player_id == label.playerID);
+                Legion_MembersTitle.Content = "Members (" + mainWnd.legions.legion.members.Count + ")";
             }
             else
             {

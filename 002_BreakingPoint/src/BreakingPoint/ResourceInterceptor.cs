@@ -30,9 +30,12 @@ namespace BreakingPoint
             return false;
         }
 
+        /// <summary>
+        /// Null lets every resource load as the browser asked for it.
+        /// </summary>
         public ResourceResponse OnRequest(ResourceRequest request)
         {
-            return ResourceResponse.Create(request.Url.OriginalString);
+            return null;
         }
     }
 }

@@ -159,7 +159,7 @@ namespace BreakingPoint
             ulong punBytesProcessed = 0, punBytesTotal = 0;
 
             // Ends when all bytes have arrived, the item is not installed, or no update is
-            // pending. Any exception is swallowed and the loop polls again at once, with no sleep.
+            // pending. Any exception is swallowed and the loop polls again after the same pause.
             while (true)
             {
                 try
@@ -188,9 +188,8 @@ namespace BreakingPoint
                         // Update Progress
                         currentStatus.Task = Task.UPDATING;
                         decimal result = new decimal(0);
-                        // Example: 3,000,000 of 12,000,000 bytes gives 25.00. Total is nonzero on
-                        // this path only when processed differs from total; a zero total divides
-                        // by zero, which the catch swallows.
+                        // Example: 3,000,000 of 12,000,000 bytes gives 25.00. A zero total, before
+                        // the download has started, divides by zero, which the catch swallows.
                         result = (decimal)punBytesProcessed / (decimal)punBytesTotal*100;
                         currentStatus.Progress = Math.Round(result,2);
 
@@ -200,7 +199,10 @@ namespace BreakingPoint
                         Thread.Sleep(250);
                     }
                 }
-                catch (Exception) {}
+                catch (Exception)
+                {
+                    Thread.Sleep(250);
+                }
             }
 
             // Copy Progress-
@@ -214,9 +216,9 @@ namespace BreakingPoint
              * Steam Workshop directory
              */
             ulong punSizeOnDisk; string workshopPath;
-            // The workshop folder reported here becomes the link target. If the item is not
-            // installed, the path may be empty.
-            Steamworks.SteamUGC.GetItemInstallInfo(contentID, out punSizeOnDisk, out workshopPath, 260);
+            // The workshop folder reported here becomes the link target; while the item is not
+            // installed, there is none and the mod folder is left as it is.
+            bool itemInstalled = Steamworks.SteamUGC.GetItemInstallInfo(contentID, out punSizeOnDisk, out workshopPath, 260);
 
             // Shuts down the Steam API for the whole process; any later Steamworks call in this
             // process needs a new init first.
@@ -225,11 +227,11 @@ namespace BreakingPoint
             string path = Path.Combine(steamAppPath,@"@BreakingPoint");
             DirectoryInfo dir = new DirectoryInfo(path);
 
-            bool createLink = true;
+            bool createLink = itemInstalled;
 
             // An existing link is kept as it is, even if it points somewhere else; a real folder
             // with that name is deleted recursively and replaced by a link.
-            if (dir.Exists)
+            if (itemInstalled && dir.Exists)
             {
                 if (dir.Attributes.HasFlag(System.IO.FileAttributes.ReparsePoint))
                 {

@@ -134,31 +134,31 @@ namespace BreakingPoint
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Directory Not Found. Would you like to create it and continue?", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                // Cancel shuts the application down. OK creates @BreakingPoint under the process's
-                // current directory and stores this text in place of a hash.
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
-                Directory.CreateDirectory(System.IO.Path.Combine(Directory.GetCurrentDirectory(), "@BreakingPoint\\"));
+                // Cancel shuts the application down. OK creates the missing folder and stores this
+                // text in place of a hash.
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(mainWnd.steamLink.BreakingPointFolder, fileName)));
                 e.Result = (object)"Directory Not Found";
             }
             catch (AccessViolationException)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Access Violation.", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
+                if (result == MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 e.Result = (object)"Access Violation";
             }
             catch (UnauthorizedAccessException)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Unauthorized Access.", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 e.Result = (object)"Unauthorized Access";
             }
             catch (Exception ex)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Unhandled Exception: " + ex.Message, "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 e.Result = (object)ex.ToString();
             }
         }
@@ -220,7 +220,7 @@ namespace BreakingPoint
             try
             {
                 string filePath = System.IO.Path.Combine(mainWnd.steamLink.BreakingPointFolder, fileName);
-                FileStream file = new FileStream(filePath, FileMode.Open);
+                FileStream file = File.OpenRead(filePath);
                 System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
                 byte[] retVal = md5.ComputeHash(file);
                 file.Dispose();
@@ -240,29 +240,29 @@ namespace BreakingPoint
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Directory Not Found. Would you like to create it and continue?", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
-                Directory.CreateDirectory(System.IO.Path.Combine(Directory.GetCurrentDirectory(), "@BreakingPoint\\"));
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(mainWnd.steamLink.BreakingPointFolder, fileName)));
                 return "Directory Not Found";
             }
             catch (AccessViolationException)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Access Violation.", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 return "Access Violation";
             }
             catch (UnauthorizedAccessException)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Unauthorized Access.", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 return "Unauthorized Access";
             }
             catch (Exception ex)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Unhandled Exception: " + ex.Message, "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
-                if (result == System.Windows.MessageBoxResult.Cancel) { Application.Current.Shutdown(); }
+                if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 return ex.ToString();
             }
         }
@@ -298,7 +298,8 @@ namespace BreakingPoint
 
         private void hashThread_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-
+            if (e.Error != null)
+                MessageBox.Show("Error: Unable To Check Files. " + e.Error.Message, "Breaking Point", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         private void MetroWindow_Loaded(object sender, RoutedEventArgs e)

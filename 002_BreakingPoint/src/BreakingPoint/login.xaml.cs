@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -45,6 +46,7 @@ namespace BreakingPoint
             {
                 MessageBox.Show("A instance of the updater is already running.", "Breaking Point", MessageBoxButton.OK, MessageBoxImage.Information);
                 Application.Current.Shutdown();
+                return;
             }
 
             if ((Keyboard.Modifiers & ModifierKeys.Shift) > 0)
@@ -98,7 +100,16 @@ namespace BreakingPoint
                 return;
             }
 
-            account = JsonConvert.DeserializeObject<Account>(Auth);
+            try
+            {
+                account = JsonConvert.DeserializeObject<Account>(Auth);
+            }
+            catch (JsonException)
+            {
+                MessageBox.Show("Error: Invalid Result Recieved From Login Server.", "Breaking Point", MessageBoxButton.OK, MessageBoxImage.Error);
+                ResetLogin();
+                return;
+            }
 
             if(account.name == null)
             {
@@ -191,6 +202,7 @@ namespace BreakingPoint
                 proc.Start();
 
                 Application.Current.Shutdown();
+                return;
             }
 
             MainWnd = new MainWindow();
@@ -209,10 +221,10 @@ namespace BreakingPoint
         {
             try
             {
-                WebRequest reqLogin = WebRequest.Create(@"http://www.gameforum.example/api/login.php?cache=" + new Random().Next(0, 99999999));
+                WebRequest reqLogin = WebRequest.Create(@"https://www.gameforum.example/api/login.php?cache=" + new Random().Next(0, 99999999));
                 reqLogin.Timeout = 6500;
 
-                string reqLoginStr = "ips_username=" + MyUsername + "&ips_password=" + MyPassword;
+                string reqLoginStr = "ips_username=" + WebUtility.UrlEncode(MyUsername) + "&ips_password=" + WebUtility.UrlEncode(MyPassword);
 
                 byte[] reqLoginByte = Encoding.ASCII.GetBytes(reqLoginStr);
 
@@ -299,6 +311,7 @@ namespace BreakingPoint
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                LoginFailed = true;
             }
         }
 
@@ -386,7 +399,7 @@ namespace BreakingPoint
                 {
                     LoginSettings.SetValue("Main", "Init", "1");
                     LoginSettings.SetValue("Main", "Username", Username);
-                    LoginSettings.SetValue("Main", "Password", Password);
+                    LoginSettings.SetValue("Main", "Password", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(Password), null, DataProtectionScope.CurrentUser)));
                 }
                 else
                 {
@@ -421,7 +434,8 @@ namespace BreakingPoint
                 if (test != null & test != "null" & test != "")
                 {
                     Login_Username.Text = LoginSettings.GetValue("Main", "Username");
-                    Login_Password.Password = LoginSettings.GetValue("Main", "Password");
+                    string password = LoginSettings.GetValue("Main", "Password");
+                    Login_Password.Password = password == "" ? "" : Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(password), null, DataProtectionScope.CurrentUser));
                     Login_RememberMe.IsChecked = Convert.ToBoolean(LoginSettings.GetValue("Main", "RememberMe"));
                     Login_AutoLogin.IsChecked = Convert.ToBoolean(LoginSettings.GetValue("Main", "AutoLogin"));
                 }
