@@ -469,14 +469,12 @@ namespace BreakingPoint
             string deltaHash = dynamicMD5 + ".delta.7z";
             string saveDeltaToHashed = fileFolderPath + deltaHash;
             string deltaPatchURL = options.DeltaUrl + "user/" + deltaHash;
-            string saveDeltagzpTo = fileFolderPath + fileNameUncompressed + ".delta.7z";
             string saveSigTo = fileFolderPath + fileNameUncompressed + ".sig";
 
             // Check to see if delta patch exists
 #endregion
 
-            bool found = false;
-            found = DeltaPatchExists(deltaPatchURL);
+            bool found = DeltaPatchExists(deltaPatchURL);
             if (!found)
             {
                 if (requested || dynamic)
@@ -501,7 +499,7 @@ namespace BreakingPoint
                 this.currentStatus.Task = Task.DELTA_DOWNLOAD;
                 try
                 {
-                    Download(new Uri(deltaPatchURL), saveDeltagzpTo, true, null, true);
+                    Download(new Uri(deltaPatchURL), saveDeltaTo, true, null, true);
                     File.Move(saveDeltaToHashed, saveDeltaTo);
                 }
                 catch (Exception)
@@ -819,7 +817,7 @@ namespace BreakingPoint
             var speed = "";
             var time = "";
 
-            long fileSizeMB = 0, downloadedMB = 0;
+            long fileSizeKB = 0, downloadedKB = 0;
             double progress = 0;
             int threadsRunning = 0;
 
@@ -828,9 +826,9 @@ namespace BreakingPoint
                 if (fileDownloader != null)
                 {
 
-                    fileSizeMB = Convert.ToInt64(fileDownloader.FileSize / 1024);
-                    downloadedMB = Convert.ToInt64(fileDownloader.DownloadedByteCount / 1024);
-                    progress = ((double)downloadedMB / (double)fileSizeMB) * 100;
+                    fileSizeKB = fileDownloader.FileSize / 1024;
+                    downloadedKB = fileDownloader.DownloadedByteCount / 1024;
+                    progress = ((double)downloadedKB / fileSizeKB) * 100;
                     currentStatus.Progress = Convert.ToDecimal(progress);
 
                     threadsRunning = fileDownloader.NumberOfActiveDownloaders;

@@ -50,8 +50,7 @@ namespace BreakingPoint
             // The call runs synchronously on the UI thread, so the window stays unresponsive until
             // the server answers.
             Button_Create.IsEnabled = false;
-            bool result;
-            result = mainWnd.legions.CreateLegion(TextBox_Name.Text, TextBox_Tag.Text, TextBox_Description.Text, TextBox_Website.Text);
+            bool result = mainWnd.legions.CreateLegion(TextBox_Name.Text, TextBox_Tag.Text, TextBox_Description.Text, TextBox_Website.Text);
             
             Button_Create.IsEnabled = true;
 

@@ -42,8 +42,7 @@ namespace BreakingPoint
         private void worker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             string search = (string)e.Argument;
-            System.Collections.Generic.List<Legions.ForumMember> result = mainWnd.legions.SearchForumMembers(search);
-            e.Result = result;
+            e.Result = mainWnd.legions.SearchForumMembers(search);
         }
 
         private void worker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)

@@ -187,10 +187,9 @@ namespace BreakingPoint
                         
                         // Update Progress
                         currentStatus.Task = Task.UPDATING;
-                        decimal result = new decimal(0);
                         // Example: 3,000,000 of 12,000,000 bytes gives 25.00. A zero total, before
                         // the download has started, divides by zero, which the catch swallows.
-                        result = (decimal)punBytesProcessed / (decimal)punBytesTotal*100;
+                        decimal result = (decimal)punBytesProcessed / punBytesTotal * 100;
                         currentStatus.Progress = Math.Round(result,2);
 
                         // The integer sent to ReportProgress is rounded; the exact two-decimal
@@ -210,8 +209,6 @@ namespace BreakingPoint
             currentStatus.Progress = 0;
             worker.ReportProgress(Convert.ToInt32(currentStatus.Progress), currentStatus);
 
-            // Get Finish Time
-            DateTime endTime = DateTime.Now;
             /**
              * Steam Workshop directory
              */

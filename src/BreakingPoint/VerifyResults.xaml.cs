@@ -122,13 +122,13 @@ namespace BreakingPoint
                             // ClientMD5's format.
                             hexBuilder.Append(b.ToString("X2").ToLower());
                         }
-                        e.Result = (object)hexBuilder.ToString();
+                        e.Result = hexBuilder.ToString();
                     }
                 }
             }
             catch (FileNotFoundException)
             {
-                e.Result = (object)"File Not Found";
+                e.Result = "File Not Found";
             }
             catch (DirectoryNotFoundException)
             {
@@ -138,28 +138,28 @@ namespace BreakingPoint
                 // text in place of a hash.
                 if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(mainWnd.steamLink.BreakingPointFolder, fileName)));
-                e.Result = (object)"Directory Not Found";
+                e.Result = "Directory Not Found";
             }
             catch (AccessViolationException)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Access Violation.", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
                 if (result == MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
-                e.Result = (object)"Access Violation";
+                e.Result = "Access Violation";
             }
             catch (UnauthorizedAccessException)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Unauthorized Access.", "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
                 if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
-                e.Result = (object)"Unauthorized Access";
+                e.Result = "Unauthorized Access";
             }
             catch (Exception ex)
             {
                 MessageBoxResult result = MessageBox.Show("Error: Unable To Hash File " + fileName + " Unhandled Exception: " + ex.Message, "Breaking Point",
                     MessageBoxButton.OKCancel, MessageBoxImage.Error);
                 if (result == System.Windows.MessageBoxResult.Cancel) { Dispatcher.Invoke(() => Application.Current.Shutdown()); }
-                e.Result = (object)ex.ToString();
+                e.Result = ex.ToString();
             }
         }
 

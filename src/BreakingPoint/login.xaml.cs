@@ -243,10 +243,8 @@ namespace BreakingPoint
 
                 StreamReader respLoginStream = new StreamReader(webResp2Obj.GetResponseStream());
 
-                string respLoginReadToEnd = respLoginStream.ReadToEnd();
+                Auth = respLoginStream.ReadToEnd();
                 respLoginStream.Dispose();
-
-                Auth = respLoginReadToEnd;
             }
             catch (WebException ex)
             {
