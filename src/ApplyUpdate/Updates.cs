@@ -126,10 +126,10 @@ namespace BreakingPoint
             }
         }
 
-        private void ReplaceFile(string pathA, string pathB)
+        private void ReplaceFile(string sourcePath, string destinationPath)
         {
-            DeleteFileIfExists(pathB); // replacing destroys
-            File.Move(pathA, pathB); // Replace with Temporary file
+            DeleteFileIfExists(destinationPath); // replacing destroys
+            File.Move(sourcePath, destinationPath); // Replace with Temporary file
         }
 
         private void DownloadFile(Uri URL, string fileName)

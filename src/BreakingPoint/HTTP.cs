@@ -653,8 +653,8 @@ namespace BreakingPoint
                     SharpRSync.Utility.Decompress7zip(new FileInfo(e.SavedFileName));
                     File.Delete(e.SavedFileName);
                     // Delete Delta Signature File
-                    string fileSplit = Path.ChangeExtension(Path.ChangeExtension(e.SavedFileName, null), null);
-                    string signatureFile = fileSplit + ".sig";
+                    string baseName = Path.ChangeExtension(Path.ChangeExtension(e.SavedFileName, null), null);
+                    string signatureFile = baseName + ".sig";
                     if (File.Exists(signatureFile))
                         File.Delete(signatureFile);
                 }

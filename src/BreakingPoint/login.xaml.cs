@@ -239,9 +239,9 @@ namespace BreakingPoint
                 reqLoginStream.Write(reqLoginByte, 0, reqLoginByte.Length);
                 reqLoginStream.Close();
 
-                WebResponse webResp2Obj = reqLogin.GetResponse();
+                WebResponse respLogin = reqLogin.GetResponse();
 
-                StreamReader respLoginStream = new StreamReader(webResp2Obj.GetResponseStream());
+                StreamReader respLoginStream = new StreamReader(respLogin.GetResponseStream());
 
                 Auth = respLoginStream.ReadToEnd();
                 respLoginStream.Dispose();
@@ -413,23 +413,19 @@ namespace BreakingPoint
 
         void ResetOptions()
         {
-            string firstIniPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BreakingPoint_Login.ini");
-            string secondIniPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BreakingPoint_Login.ini");
+            string iniPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BreakingPoint_Login.ini");
 
-            if (File.Exists(firstIniPath))
-                File.Delete(firstIniPath);
-
-            if (File.Exists(secondIniPath))
-                File.Delete(secondIniPath);
+            if (File.Exists(iniPath))
+                File.Delete(iniPath);
         }
 
         void LoadOptions()
         {
             try
             {
-                string test = LoginSettings.GetValue("Main", "Init");
+                string init = LoginSettings.GetValue("Main", "Init");
 
-                if (test != null & test != "null" & test != "")
+                if (init != null & init != "null" & init != "")
                 {
                     Login_Username.Text = LoginSettings.GetValue("Main", "Username");
                     string password = LoginSettings.GetValue("Main", "Password");
