@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Input;
 using Awesomium.Core;
-using IrcDotNet;
 using MahApps.Metro.Controls;
 using Newtonsoft.Json;
 
@@ -242,8 +241,8 @@ namespace BreakingPoint
             Dispatcher.Invoke(() =>
             {
                 ChatUsers.Items.Clear();
-                foreach (IrcChannelUser user in chat.GetUsers())
-                    ChatUsers.Items.Add(user.User.NickName);
+                foreach (string user in e.Users)
+                    ChatUsers.Items.Add(user);
                 // The list comes once the channel is joined, and SendMessage needs a joined channel
                 ChatInput.IsEnabled = true;
             });

@@ -28,7 +28,8 @@ namespace BreakingPoint.Tests
                 ManualResetEvent topic = new ManualResetEvent(false), users = new ManualResetEvent(false);
                 chat.onChatMessage += e => lines.Add(e.User + ": " + e.Message);
                 chat.onChatChannelTopicChanged += e => topic.Set();
-                chat.onChatUserListRecieved += e => users.Set();
+                List<string> userList = null;
+                chat.onChatUserListRecieved += e => { userList = e.Users; users.Set(); };
                 chat.Start(new IRC.Options()
                 {
                     Server = "127.0.0.1",
@@ -68,6 +69,7 @@ namespace BreakingPoint.Tests
                     Assert.Equal("Wipe on Friday", chat.GetCurrentChannelTopic());
                     Assert.True(users.WaitOne(10000));
                     Assert.Equal(new[] { "Ann", "Bob" }, chat.GetUsers().Select(user => user.User.NickName));
+                    Assert.Equal(new[] { "Ann", "Bob" }, userList);
 
                     chat.SendMessage("hello");
                     Assert.Equal("PRIVMSG #BreakingPoint :hello", reader.ReadLine());
