@@ -30,15 +30,10 @@ namespace Awesomium.Core
 
     public class ResourceRequest
     {
-        public Uri Url { get; internal set; }
     }
 
     public class ResourceResponse
     {
-        public static ResourceResponse Create(string filePath)
-        {
-            return new ResourceResponse();
-        }
     }
 
     public static class WebCore
